@@ -18,6 +18,8 @@ namespace PiracyFeedback
          */
         static void Main(string[] args)
         {
+            InitialLog();
+
             // Runs only with all six arguments (see the list above). Extra arguments are ignored,
             // and bDownload keeps its default of false.
             if (args.Length < 6)

@@ -1,8 +1,12 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using Xunit;
+
+// Main adds the log listener that LogTests reads: run the tests one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PiracyFeedback.Tests
 {
@@ -32,6 +36,12 @@ namespace PiracyFeedback.Tests
 
         internal static void RunMain(params string[] args)
         {
+            // Each start of the program is a new process, with no log listener yet.
+            foreach (var started in Trace.Listeners.OfType<Program.TimeTextWriterTraceListener>().ToList())
+            {
+                Trace.Listeners.Remove(started);
+                started.Dispose();
+            }
             typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args });
         }
 
@@ -75,6 +85,59 @@ namespace PiracyFeedback.Tests
             Assert.Single(added);
             Assert.Equal(zipBytes, File.ReadAllBytes(added[0]));
             File.Delete(added[0]);
+        }
+    }
+
+    public class LogTests
+    {
+        [Fact]
+        public void MainAddsTimeStampedLogListener()
+        {
+            UploadTests.RunMain();
+
+            var listener = Trace.Listeners.OfType<Program.TimeTextWriterTraceListener>().Single();
+            string logFile = ((FileStream)((StreamWriter)listener.Writer).BaseStream).Name;
+            Assert.Equal("PiracyFeedback.log", Path.GetFileName(logFile));
+            using (var reader = new StreamReader(new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                string last = reader.ReadToEnd().TrimEnd().Split('\n').Last();
+                Assert.EndsWith(" Program.InitLog", last);
+                Assert.True(DateTime.TryParse(last.Substring(0, last.Length - " Program.InitLog".Length), out _));
+            }
+        }
+
+        [Fact]
+        public void ListenerStampsTimeOnlyWithDateTimeOption()
+        {
+            string file = Path.GetTempFileName();
+            using (var listener = new Program.TimeTextWriterTraceListener(file))
+            {
+                listener.WriteLine("plain");
+                listener.TraceOutputOptions |= TraceOptions.DateTime;
+                listener.WriteLine("stamped");
+            }
+            var lines = File.ReadAllLines(file);
+            File.Delete(file);
+
+            Assert.Equal("plain", lines[0]);
+            Assert.EndsWith(" stamped", lines[1]);
+            Assert.True(DateTime.TryParse(lines[1].Substring(0, lines[1].Length - " stamped".Length), out _));
+        }
+
+        [Fact]
+        public void DeleteLogFileRemovesOnlyFilesLargerThanTheSize()
+        {
+            var deleteLogFile = typeof(Program).GetMethod("DeleteLogFile", BindingFlags.NonPublic | BindingFlags.Static);
+            string larger = Path.GetTempFileName(), exact = Path.GetTempFileName();
+            File.WriteAllBytes(larger, new byte[11]);
+            File.WriteAllBytes(exact, new byte[10]);
+
+            deleteLogFile.Invoke(null, new object[] { larger, 10L });
+            deleteLogFile.Invoke(null, new object[] { exact, 10L });
+
+            Assert.False(File.Exists(larger));
+            Assert.True(File.Exists(exact));
+            File.Delete(exact);
         }
     }
 }
