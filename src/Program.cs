@@ -60,7 +60,7 @@ namespace PiracyFeedback
             }
         }
 
-        public static void CopyFile(Stream soucre, string target)
+        public static void CopyFile(Stream source, string target)
         {
             using (var targetStream = new FileStream(target, FileMode.OpenOrCreate, FileAccess.Write))
             {
@@ -68,7 +68,7 @@ namespace PiracyFeedback
                 byte[] bytes = new byte[5 * 1024 * 1024];
                 while (true)
                 {
-                    int bytesRead = soucre.Read(bytes, 0, bytes.Length);
+                    int bytesRead = source.Read(bytes, 0, bytes.Length);
                     if (bytesRead == 0)
                     {
                         break;
