@@ -129,9 +129,8 @@ namespace PiracyFeedback
                 string sFile = Path.Combine(sDir, "PiracyFeedback.log");
                 // The size check runs before the listener opens the file. A log over 3 MB (3 *
                 // 1024 * 1024 = 3145728 bytes) is removed, and logging starts a new file.
-                DeleteLogFile(sFile, (long)(3 * 1024 * 1024));
+                DeleteLogFile(sFile, 3 * 1024 * 1024);
                 Trace.AutoFlush = true;
-                Boolean bAppend = File.Exists(sFile);
 
                 TextWriterTraceListener listener = new TimeTextWriterTraceListener(sFile);
                 listener.TraceOutputOptions |= TraceOptions.DateTime;
