@@ -55,7 +55,7 @@ namespace PiracyFeedback
                         CopyFile(result.Content, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".zip"));
                     }                                                                     
                 }
-                catch (Exception ex){                 
+                catch (Exception){                 
                 }
             }
         }
@@ -85,7 +85,7 @@ namespace PiracyFeedback
                 // Deletes recursively. A missing or locked directory is ignored.
                 Directory.Delete(dir, true);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
          }
@@ -137,7 +137,7 @@ namespace PiracyFeedback
                 Trace.Listeners.Add(listener);
                 Trace.WriteLine("Program.InitLog");
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
